@@ -1,0 +1,8 @@
+using System.Runtime.CompilerServices;
+
+namespace RxHeat.Tracing
+{
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace RxHeat.Common
+{
+    /// <summary>
+    /// holds common/ob extension methods for existing types and objects
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace RxHeat.Threading
+{
+    /// <summary>
+    /// holds threading/concurrency extension methods 
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

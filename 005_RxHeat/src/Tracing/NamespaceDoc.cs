@@ -1,0 +1,9 @@
+namespace RxHeat.Tracing
+{
+    /// <summary>
+    /// holds disposable/tracing/diagnostic/monitoring extension methods
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}
