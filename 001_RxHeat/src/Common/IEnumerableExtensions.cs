@@ -21,7 +21,7 @@ namespace RxHeat.Common
             // Only the action is checked; a null enumerable fails with NullReferenceException when
             // enumerated.
             if (actionOnEachElement == null)
-                throw new ArgumentNullException("actionOnForEachIndex");
+                throw new ArgumentNullException("actionOnEachElement");
 
             foreach (T item in enumerable)
             {
