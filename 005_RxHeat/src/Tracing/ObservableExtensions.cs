@@ -1,6 +1,7 @@
 namespace RxHeat.Tracing
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Diagnostics;
     using System.Reactive;
     using System.Reactive.Disposables;

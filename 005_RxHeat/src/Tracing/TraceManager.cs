@@ -1,6 +1,7 @@
 namespace RxHeat.Tracing
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Threading;
     using System.Diagnostics;
     using System.Diagnostics.Contracts;
