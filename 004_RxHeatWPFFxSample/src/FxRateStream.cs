@@ -21,14 +21,15 @@ namespace RxHeat.WPF.FxSample
         };
 
         /// <summary>
-        ///     Endless: every half second each currency's rate moves by up to half a percent either
-        ///     way from its last one, starting from StartRates for each subscriber.
+        ///     Endless: every two seconds each currency's rate moves by up to half a percent either
+        ///     way from its last one, starting from StartRates for each subscriber. Slower than the
+        ///     window's one-second per-currency Throttle, so each new rate gets through.
         /// </summary>
         public static readonly IObservable<CurrencyRate> FxRates = Observable.Create<CurrencyRate>(observer =>
         {
             var random = new Random();
             var rates = new Dictionary<string, decimal>(StartRates);
-            return Observable.Interval(TimeSpan.FromMilliseconds(500))
+            return Observable.Interval(TimeSpan.FromSeconds(2))
                 .Subscribe(tick =>
                 {
                     foreach (var currency in rates.Keys.ToList())
