@@ -183,7 +183,7 @@ namespace RxHeat.Wpf
 			)
 			.Select(e => e.EventArgs)
 			.Select(x => x.Action == NotifyCollectionChangedAction.Reset
-			|| (collection is ICollection && x.Action == NotifyCollectionChangedAction.Remove && (((ICollection)collection).Count == 1 || ((ICollection)collection).Count == 0)));
+			|| (collection is ICollection && x.Action == NotifyCollectionChangedAction.Remove && ((ICollection)collection).Count == 0));
 		}
 
 		/// <summary>

@@ -82,9 +82,10 @@ namespace RxHeat.Wpf.Tests
             collection.Add(3);
             collection.Remove(3);
             collection.Remove(2);
+            collection.Remove(1);
             collection.Clear();
 
-            Assert.Equal(new[] { false, false, true, true }, states);
+            Assert.Equal(new[] { false, false, false, true, true }, states);
         }
 
         [Fact]
