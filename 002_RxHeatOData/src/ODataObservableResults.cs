@@ -47,8 +47,8 @@ namespace RxHeat.OData
 				var results = (IEnumerable<TEntry>)queryAsDynamic.Execute();
 				if (results == null)
 				{
-					// A null first response or a failed execution yields an empty handle and no
-					// notifications at all, not even OnCompleted.
+					// A null first response yields an empty handle and no notifications at all, not
+					// even OnCompleted.
 					return Disposable.Empty;
 				}
 				response = results;
@@ -56,6 +56,7 @@ namespace RxHeat.OData
 			catch (Exception ex)
 			{
 				_rxHeatTraceListner.Error(ex, new TraceDetails(_tracerKey, Thread.CurrentThread.ToTraceString(_tracerKey), () => string.Format("Error during executing {0}", _query)));
+				observer.OnError(ex);
 				return Disposable.Empty;
 			}
 
@@ -82,14 +83,13 @@ namespace RxHeat.OData
 			}
 			catch (Exception ex)
 			{
-				// If firstDisposable is still null here, the composite below is built with a null
-				// member.
+				// firstDisposable may still be null here; the composite below then holds only State.
 				observer.OnError(ex);
 			}
 
 			// Disposing the returned handle disposes State too, clearing CanContinue so Generate
 			// asks for no further pages.
-			rv = new CompositeDisposable(state, firstDisposable);
+			rv = new CompositeDisposable(state, firstDisposable ?? Disposable.Empty);
 			return rv;
 		}
 
@@ -107,7 +107,7 @@ namespace RxHeat.OData
 
 		/// <summary>
 		/// Mutates and returns the same State instance. A failed continuation request ends paging
-		/// silently, without OnError, so observers see completion after the pages already fetched.
+		/// with OnError, after the pages already fetched.
 		/// </summary>
 		private State MoveToNextState(State state)
 		{
@@ -129,7 +129,7 @@ namespace RxHeat.OData
 			catch (Exception)
 			{
 				state.CanContinue = false;
-				return state;
+				throw;
 			}
 
 			state.Response = (IEnumerable<TEntry>)nextResponse;

@@ -88,27 +88,28 @@ namespace RxHeat.OData.Tests
         }
 
         [Fact]
-        public void A_failing_first_request_is_traced_to_the_class_tracer_and_notifies_nothing()
+        public void A_failing_first_request_is_traced_to_the_class_tracer_and_handed_to_OnError()
         {
             using (var loop = new EventLoopScheduler())
             {
                 var context = new DataServiceContext(new Uri("http://localhost:" + FreePort() + "/"));
                 var notifications = 0;
+                Exception error = null;
 
                 var handle = new ODataObservableResults<Order>(context.CreateQuery<Order>("Orders"), context, loop)
-                    .Subscribe(Observer.Create<Order>(o => notifications++, ex => notifications++, () => notifications++));
+                    .Subscribe(Observer.Create<Order>(o => notifications++, ex => { notifications++; error = ex; }, () => notifications++));
                 Thread.Sleep(200);
 
                 Assert.Same(Disposable.Empty, handle);
-                Assert.Equal(0, notifications);
+                Assert.Equal(1, notifications);
                 var tracer = Tracers["ODataObservableResults`1<Order>"];
-                Assert.Single(tracer.Errors);
+                Assert.Same(error, Assert.Single(tracer.Errors));
                 Assert.Single(tracer.With("ODataObservableResults`1<Order>", "Error during executing"));
             }
         }
 
         [Fact]
-        public void A_failing_later_page_completes_after_the_pages_delivered()
+        public void A_failing_later_page_ends_with_OnError_after_the_pages_delivered()
         {
             using (var service = Start())
             using (var loop = new EventLoopScheduler())
@@ -128,7 +129,7 @@ namespace RxHeat.OData.Tests
                        }, ex => { error = ex; ended.Set(); }, ended.Set);
 
                 Assert.True(ended.Wait(Wait));
-                Assert.Null(error);
+                Assert.NotNull(error);
                 Assert.Equal(AllOrderIds.Take(NorthwindService.PageSize), received);
             }
         }
