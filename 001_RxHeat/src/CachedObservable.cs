@@ -74,10 +74,11 @@ namespace RxHeat
             // down together.
             _serialDisposable.TrackDisposable(_throttlingDisposable);
             _cachedObservableLifeSpan = cachedObservableLifeSpan;
-            // GetObservable is called only here, once, so the expiry check inside runs at
-            // construction only.
+            // The cache is built here at once, and GetObservable runs again on each new
+            // connection, so a cache past its lifetime is rebuilt.
+            GetObservable(_cachedObservableLifeSpan);
             _instanceOfThrottledObservable =
-                Observable.Publish(GetObservable(_cachedObservableLifeSpan))
+                Observable.Publish(Observable.Defer(() => GetObservable(_cachedObservableLifeSpan)))
                           .RefCount();
         }
 

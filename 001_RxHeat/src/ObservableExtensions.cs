@@ -77,21 +77,14 @@ namespace RxHeat
         /// </summary>
         public static IObservable<T> ToBehaivorSubject<T>(this IObservable<T> source, T initialValue)
         {
-            // Only the latest source subscription is kept, so Finally disposes only that one.
-            IDisposable sourceDisposable = null;
+            // Each subscriber's Finally disposes its own source subscription and leaves the shared
+            // subject to the other subscribers.
             var proxy = new BehaviorSubject<T>(initialValue);
             return Observable.Defer(() =>
                 {
-                    sourceDisposable = source.Subscribe(proxy.OnNext, proxy.OnError, proxy.OnCompleted);
-                    return proxy;
-                })
-                             .Finally(() =>
-                                 {
-                                     if (sourceDisposable != null)
-                                         sourceDisposable.Dispose();
-
-                                     proxy.Dispose();
-                                 });
+                    var sourceDisposable = source.Subscribe(proxy.OnNext, proxy.OnError, proxy.OnCompleted);
+                    return proxy.Finally(sourceDisposable.Dispose);
+                });
         }
 
         /// <summary>
@@ -182,11 +175,9 @@ namespace RxHeat
                     var id = "X-" + DateTime.Now.Millisecond;
                     Console.WriteLine(" -- {0} Thread ::: {1}", id, System.Threading.Thread.CurrentThread.ManagedThreadId);
                     var atLeastOneWasTrue = false;
-                    // Take(source.Length) stops after as many values as there are streams, not one
-                    // value from each stream; an empty array completes at once.
+                    // Take(1) reads one value from each stream; an empty array completes at once.
                     return Observable.Merge(source.Select(x =>
-                        scheduler != null ? x.SubscribeOn(scheduler) : x))
-                        .Take(source.Length)
+                        (scheduler != null ? x.SubscribeOn(scheduler) : x).Take(1)))
                         .Subscribe(x =>
                         {
                             if (predicate(x))

@@ -39,6 +39,19 @@ namespace RxHeat.Tests
         }
 
         [Fact]
+        public void CachedObservable_rebuilds_the_cache_for_a_subscription_after_its_lifetime()
+        {
+            var built = 0;
+            using (var cached = new CachedObservable<int>(() => Observable.Never<int>().StartWith(++built), TimeSpan.FromSeconds(1)))
+            {
+                Assert.Equal(1, cached.FirstAsync().Timeout(Wait).Wait());
+                Assert.Equal(1, cached.FirstAsync().Timeout(Wait).Wait());
+                Thread.Sleep(1100);
+                Assert.Equal(2, cached.FirstAsync().Timeout(Wait).Wait());
+            }
+        }
+
+        [Fact]
         public void CachedObservable_builds_the_source_on_the_scheduler()
         {
             using (var loop = new EventLoopScheduler())
@@ -57,7 +70,8 @@ namespace RxHeat.Tests
             var results = Threading.ObservableExtensions.ForkJoinRx1("join",
                                                                       Observable.Range(5, 3),
                                                                       Observable.Throw<int>(error),
-                                                                      Observable.Return(1).Delay(TimeSpan.FromMilliseconds(50)))
+                                                                      Observable.Return(1).Delay(TimeSpan.FromMilliseconds(50)),
+                                                                      Observable.Empty<int>())
                                    .Timeout(Wait).ToList().Wait();
 
             var joined = Assert.Single(results);
@@ -66,6 +80,7 @@ namespace RxHeat.Tests
             Assert.Same(error, joined[1].ErrorException);
             Assert.False(joined[2].IsFaulted);
             Assert.Equal(1, joined[2].Result);
+            Assert.Null(joined[3]);
         }
 
         [Fact]
@@ -125,6 +140,23 @@ namespace RxHeat.Tests
         }
 
         [Fact]
+        public void ToBehaivorSubject_keeps_serving_the_others_when_one_subscriber_leaves()
+        {
+            var source = new Subject<int>();
+            var shared = source.ToBehaivorSubject(0);
+            var second = new List<int>();
+            var first = shared.Subscribe(x => { });
+            var last = shared.Subscribe(second.Add);
+
+            first.Dispose();
+            source.OnNext(1);
+            Assert.Equal(new[] { 0, 1 }, second);
+            last.Dispose();
+            Assert.False(source.HasObservers);
+            Assert.Equal(1, shared.FirstAsync().Wait());
+        }
+
+        [Fact]
         public void ToReplayObservable_subscribes_at_once_replays_and_hands_on_its_teardown()
         {
             var source = new Subject<int>();
@@ -157,9 +189,11 @@ namespace RxHeat.Tests
         public void Or_gives_the_first_match_else_the_fault_value()
         {
             var sources = new[] { Observable.Return(1), Observable.Return(5), Observable.Return(9) };
+            var manyThenMatch = new[] { Observable.Range(1, 3, Scheduler.Immediate), Observable.Return(9) };
 
             Assert.Equal(5, sources.Or(x => x > 3, -1).Timeout(Wait).FirstAsync().Wait());
             Assert.Equal(-1, sources.Or(x => x > 10, -1).Timeout(Wait).FirstAsync().Wait());
+            Assert.Equal(9, manyThenMatch.Or(x => x > 5, -1).Timeout(Wait).FirstAsync().Wait());
             using (var loop = new EventLoopScheduler())
             {
                 Assert.Equal(9, sources.Or(x => x > 6, loop, -1).Timeout(Wait).FirstAsync().Wait());

@@ -38,7 +38,7 @@ namespace RxHeat.Threading
                                                                                                                                   // An error becomes a faulted result, so one failing
                                                                                                                                   // source never ends the whole join early.
                                                                                                                                   return Observable.Return(new AysncResult<TSource>(ex));
-                                                                                                                              }).TakeLast(1).Do(v => results[i] = v))
+                                                                                                                              }).TakeLast(1).Do(v => results[i] = v).DefaultIfEmpty())
                                                                          .Merge()
                                                                          .Count()
                                                                          .Where(c => c == sources.Length)

@@ -95,7 +95,7 @@ namespace RxHeat.Tracing
             {
                 // The last fallback writes only to Debug, so tracing never throws into the
                 // observed stream.
-                System.Diagnostics.Debug.WriteLine("TraceItem Error:{0}", e.ToString());
+                System.Diagnostics.Debug.WriteLine(string.Format("TraceItem Error:{0}", e));
             }
         }
 
@@ -153,9 +153,8 @@ namespace RxHeat.Tracing
             if (!PerformanceTracker.TryRemove(subscriptionDisposable.GetPerformanceKey(observableKey),out performanceCost))
                 return "~ Seconds";
 
-            // The format shows only the seconds part; whole minutes and more are dropped, so 65.2
-            // s shows as "05.2".
-            return (DateTime.Now - performanceCost).ToString(@"ss\.FFFFFF") + " Seconds";
+            // All the seconds with their fraction, so 65.2 s shows as "65.2".
+            return (DateTime.Now - performanceCost).TotalSeconds.ToString("00.0#####", CultureInfo.InvariantCulture) + " Seconds";
         }
 
         public static void TraceDisposable(this IDisposable subscriptionDisposable,
@@ -241,6 +240,10 @@ namespace RxHeat.Tracing
                     iDisposable.TraceOnCompleted(streamName);
                 }));
 
+            // Start time is recorded before subscribing, so a source that finishes during
+            // Subscribe is timed and its entry removed.
+            iDisposable.TraceSubscription(streamName);
+
             // The composite is handed to item tracing so item entries carry the same hash code as
             // the subscription entries.
             var stream = !traceItems
@@ -268,9 +271,6 @@ namespace RxHeat.Tracing
                                                       if (!iDisposable.IsDisposed)
                                                           iDisposable.TraceOnCompleted(streamName);
                                                   });
-            // Start time is recorded after Subscribe returns, so a source that finishes during
-            // Subscribe reports "~ Seconds".
-            iDisposable.TraceSubscription(streamName);
             return iDisposable;
         }
 
