@@ -52,9 +52,11 @@ namespace RxHeat
             _serialDisposable.TrackDisposable(_throttlingDisposable);
             _cachedObservableLifeSpan = cachedObservableLifeSpan;
 
-            // GetObservable runs once here, so the cached stream is built at construction;
-            // RefCount shares it and drops the shared connection when the last subscriber leaves.
-            _instanceOfThrottledObservable = GetObservable(_cachedObservableLifeSpan).Publish().RefCount();
+            // The cached stream is built at construction, and GetObservable runs again on each new
+            // connection, so an expired cache is rebuilt; RefCount shares it and drops the shared
+            // connection when the last subscriber leaves.
+            GetObservable(_cachedObservableLifeSpan);
+            _instanceOfThrottledObservable = Observable.Defer(() => GetObservable(_cachedObservableLifeSpan)).Publish().RefCount();
         }
         
         /// <summary>

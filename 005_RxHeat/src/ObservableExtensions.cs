@@ -76,24 +76,17 @@ namespace RxHeat
 
         /// <summary>
         /// Each subscription subscribes the source again into the one shared BehaviorSubject, and
-        /// Finally disposes that subject, so the result serves a single use.
+        /// its Finally disposes only that source subscription, leaving the subject to the others.
         /// </summary>
         public static IObservable<T> ToBehaivorSubject<T>(this IObservable<T> source, T initialValue)
         {
-            IDisposable sourceDisposable = null;
             var proxy = new BehaviorSubject<T>(initialValue);
             return Observable
                 .Defer(() =>
                     {
-                        sourceDisposable = source.Subscribe(proxy.OnNext, proxy.OnError, proxy.OnCompleted);
-                        return proxy;
-                    })
-                .Finally(() =>
-                        {
-                            if (sourceDisposable != null)
-                                sourceDisposable.Dispose();
-                            proxy.Dispose();
-                        });
+                        var sourceDisposable = source.Subscribe(proxy.OnNext, proxy.OnError, proxy.OnCompleted);
+                        return proxy.Finally(sourceDisposable.Dispose);
+                    });
                 
         }
 
@@ -164,9 +157,8 @@ namespace RxHeat
             return Observable.Defer(() => Observable.Create<T>(observer =>
             {
                 var atLeastOneWasTrue = false;
-                // The scheduler is checked only for null; when given, sources subscribe on
-                // ThreadingSettings.Default.
-                source.Select(x => scheduler != null ? x.SubscribeOn(ThreadingSettings.Default) : x)
+                // When a scheduler is given, the sources subscribe on it.
+                return source.Select(x => scheduler != null ? x.SubscribeOn(scheduler) : x)
                     .Merge()
                     .Subscribe(
                         x =>
@@ -178,6 +170,7 @@ namespace RxHeat
                                 observer.OnCompleted();
                             }
                         },
+                        observer.OnError,
                         () =>
                         {
                             if (!atLeastOneWasTrue)
@@ -185,9 +178,6 @@ namespace RxHeat
                             Console.WriteLine("Failed to Find any OR value, OnCompleted");
                             observer.OnCompleted();
                         });
-                // The merged subscription is not returned, so disposing the result does not stop
-                // the sources.
-                return Disposable.Empty;
             }));
         }
 

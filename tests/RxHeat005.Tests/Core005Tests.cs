@@ -1,6 +1,7 @@
 using System;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Threading;
 using RxHeat.NetClassProxy;
 using RxHeat.Tracing;
@@ -16,32 +17,48 @@ namespace RxHeat.Tests
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
         [Fact]
-        public void Or_reads_every_value_and_subscribes_on_ThreadingSettings_Default()
+        public void Or_reads_every_value_on_the_given_scheduler()
         {
             var sources = new[] { Observable.Range(1, 4), Observable.Return(0) };
-            var matchedOnPool = false;
+            var matchedOn = 0;
 
             using (var loop = new EventLoopScheduler())
             {
-                var found = sources.Or(x => x == 4 && (matchedOnPool = Thread.CurrentThread.IsThreadPoolThread), loop, -1)
+                var loopThread = Observable.Start(() => Thread.CurrentThread.ManagedThreadId, loop).Wait();
+                var found = sources.Or(x => { matchedOn = Thread.CurrentThread.ManagedThreadId; return x == 4; }, loop, -1)
                                    .Timeout(Wait).FirstAsync().Wait();
 
                 Assert.Equal(4, found);
+                Assert.Equal(loopThread, matchedOn);
             }
-            Assert.True(matchedOnPool);
             Assert.Equal(4, sources.Or(x => x == 4, -1).Timeout(Wait).FirstAsync().Wait());
         }
 
         [Fact]
-        public void Subscribe_with_traced_items_and_no_selector_traces_each_item_as_an_error()
+        public void Or_hands_on_an_error_and_ends_the_sources_when_it_ends()
+        {
+            var error = new InvalidOperationException("boom");
+            var failing = new Subject<int>();
+            var open = new Subject<int>();
+            Exception handed = null;
+
+            new[] { failing }.Or(x => true, -1).Subscribe(x => { }, ex => handed = ex);
+            failing.OnError(error);
+            Assert.Same(error, handed);
+
+            Assert.Equal(9, new[] { open, Observable.Return(9) }.Or(x => x == 9, -1).Timeout(Wait).Wait());
+            Assert.False(open.HasObservers);
+        }
+
+        [Fact]
+        public void Subscribe_with_traced_items_and_no_selector_traces_each_item_with_its_ToString()
         {
             var recorder = TraceRecorder.AsDefault();
 
             Observable.Range(1, 2).Subscribe("NoSelector", x => { }, ex => { }, () => { }, true);
 
-            Assert.Equal(2, recorder.Errors.Count);
-            Assert.IsType<NullReferenceException>(recorder.Errors[0]);
-            Assert.Equal(2, recorder.With("NoSelector", "Int32 / ErrorGeneratingValue").Length);
+            Assert.Empty(recorder.Errors);
+            Assert.Single(recorder.With("NoSelector", "Int32 / 2"));
         }
 
         [Fact]

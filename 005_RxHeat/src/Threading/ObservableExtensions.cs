@@ -28,7 +28,7 @@ namespace RxHeat.Threading
                             internalDisposable.TraceOnError(tracingKey, ex);
                             return Observable.Return(new AysncResult<TSource>(ex));
                         })
-                        .TakeLast(1).Do(v => results[i] = v))
+                        .TakeLast(1).Do(v => results[i] = v).DefaultIfEmpty())
                     .Merge()
                     .Count()
                     .Where(c => c == sources.Length)

@@ -111,7 +111,7 @@ namespace RxHeat.Tracing
             }
             catch (Exception ex)
             {
-                Debug.WriteLine("TraceItem Error:{0}", ex.ToString());
+                Debug.WriteLine(string.Format("TraceItem Error:{0}", ex));
             }
         }
 
@@ -313,9 +313,11 @@ namespace RxHeat.Tracing
                 // ReSharper disable once ImplicitlyCapturedClosure
                 iDisposable.TraceOnCompleted(streamName);
             })};
-            // With traceItems and a null selector, the selector is called on every item and
-            // throws, and each failure is traced as ErrorGeneratingValue.
-            var stream = !traceItems ? originalStream : originalStream.TraceObservable(() => streamName, itemTraceSelectorFunc, iDisposable);
+            // Recorded before subscribing, so a stream that emits or completes synchronously is
+            // timed too.
+            iDisposable.TraceSubscription(streamName);
+            // With traceItems and a null selector, each item is traced with its ToString.
+            var stream = !traceItems ? originalStream : originalStream.TraceObservable(() => streamName, itemTraceSelectorFunc ?? (i => i.ToString()), iDisposable);
             // A null onNext becomes a no-op, so values are still consumed.
             streamSubscription = stream.Subscribe(onNext ?? (x => { }), ex =>
             {
@@ -332,9 +334,6 @@ namespace RxHeat.Tracing
                 if (!iDisposable.IsDisposed)
                     iDisposable.TraceOnCompleted(streamName);
             });
-            // This runs only after subscribing. A stream that emits or completes synchronously
-            // therefore finishes before a start time exists, and its cost reads "~ Seconds".
-            iDisposable.TraceSubscription(streamName);
             return iDisposable;
         }
 
