@@ -59,7 +59,7 @@ namespace RxHeat.WPF.FxSample
             lblLoading.Visibility = Visibility.Visible;
             lblCount.Content = 0;
 
-            _orderDisposables = new CompositeDisposable();
+            var orderDisposables = _orderDisposables = new CompositeDisposable();
 
             // Read on the UI thread before scheduling, because the radio button cannot be touched
             // from the background thread that builds the query.
@@ -72,9 +72,9 @@ namespace RxHeat.WPF.FxSample
                 var orders = DataObservable(useRxHeatOData);
 
                 // The chain runs on a pool thread, while completion later touches the UI and the
-                // FX handlers; this subscription is added to _orderDisposables from that
-                // background thread.
-                _orderDisposables.Add(
+                // FX handlers; this subscription is added from that background thread to this
+                // load's container, which a later click has disposed already if it came first.
+                orderDisposables.Add(
 
                     // Buffering Observations as we get them.  Flush every 100 items or 500ms.
                     // Items are added to the grid in bulk, always using the Dispatcher.
@@ -134,13 +134,13 @@ namespace RxHeat.WPF.FxSample
                         _orderDisposables.Add(
                             keyRate
                                 .Throttle(TimeSpan.FromSeconds(1))
+                                .ObserveOn(_dispatcher)
                                 .Subscribe(UpdateOrderCurrencyPrices))));
         }
 
         /// <summary>
-        /// The per-currency groups are not observed on the dispatcher, so this loop over the bound
-        /// collection and the property changes it raises run on whatever thread delivers the
-        /// throttled rate.
+        /// The throttled rates are observed on the dispatcher, so this loop over the bound
+        /// collection runs on the UI thread, never beside a Load that clears or fills it.
         /// </summary>
         private void UpdateOrderCurrencyPrices(FxRateStream.CurrencyRate x)
         {
@@ -179,24 +179,25 @@ namespace RxHeat.WPF.FxSample
 
         /// <summary>
         /// Each call builds its own EventLoopScheduler, so every load gets a fresh background
-        /// thread running at the lowest priority.
+        /// thread running at the lowest priority; it is disposed when the load ends or is
+        /// disposed.
         /// </summary>
         private static IObservable<GridRowVM> DataObservable( bool useRxHeatOData)
         {
             // Start loading in separate thread
-            IScheduler bg = new EventLoopScheduler(s => new Thread(s)
+            var bg = new EventLoopScheduler(s => new Thread(s)
             {
                 Name = "OData Products Query",
                 IsBackground = true,
                 Priority = ThreadPriority.Lowest,
             });
 
-            // The expands bring Customer, each line's Product and Supplier, and Freight back in
-            // the same query, so the projection below can read them without further requests.
+            // The expands bring Customer and each line's Product and Supplier back in the same
+            // query (Freight is a plain property of the order and comes with it), so the
+            // projection below can read them without further requests.
             var oDataOrders = _northwindEntities.Orders
                 .Expand(o => o.Customer)
-                .Expand("Order_Details/Product/Supplier")
-                .Expand(o => o.Freight);
+                .Expand("Order_Details/Product/Supplier");
 
             // Either path yields orders on the bg thread; the choice comes from the radio buttons
             // on the form.
@@ -219,7 +220,7 @@ namespace RxHeat.WPF.FxSample
                     Volume = c.Quantity
                 });
 
-            return gridRowVmStream;
+            return gridRowVmStream.Finally(bg.Dispose);
         }
 
         /// <summary>
