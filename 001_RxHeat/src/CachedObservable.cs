@@ -27,7 +27,7 @@ namespace RxHeat
                 new SerialDisposable();
 
         private readonly IObservable<T>
-            _sourceSubscription;
+            _wrappedObservable;
 
         private readonly IObservable<T>
             _instanceOfThrottledObservable;
@@ -43,7 +43,7 @@ namespace RxHeat
             _tracerKey;
 
         private Tuple<IObservable<T>, DateTime>
-            _cashedSubscription;
+            _cachedSubscription;
 
         public CachedObservable(Func<IObservable<T>> wrappedObservable,
                                 TimeSpan cachedObservableLifeSpan)
@@ -68,7 +68,7 @@ namespace RxHeat
                                  TimeSpan cachedObservableLifeSpan)
         {
             _tracerKey = GetType().DescribeType() + "." + GetHashCode();
-            _sourceSubscription = wrappedObservable;
+            _wrappedObservable = wrappedObservable;
             _scheduler = scheduler;
             // The throttling disposables are tracked by the serial disposable, so both are torn
             // down together.
@@ -103,24 +103,24 @@ namespace RxHeat
             {
                 // With a 5 minute lifetime, a cache built at 10:00 is reused up to 10:04:59 and
                 // rebuilt afterwards.
-                if (_cashedSubscription != null
-                    && _cashedSubscription.Item1 != null
-                    && DateTime.Now - _cashedSubscription.Item2 <
+                if (_cachedSubscription != null
+                    && _cachedSubscription.Item1 != null
+                    && DateTime.Now - _cachedSubscription.Item2 <
                     maximumAliveTimeSpan)
                 {
-                    return _cashedSubscription.Item1;
+                    return _cachedSubscription.Item1;
                 }
                 _rwLock.EnterWriteLock();
                 try
                 {
                     // Each new subscription is tracked in the throttling disposables, so Dispose
                     // ends every live source subscription.
-                    _cashedSubscription =
+                    _cachedSubscription =
                         new Tuple<IObservable<T>, DateTime>(
                             Observable.Create<T>(observer =>
                                                  (null == _scheduler
-                                                     ? _sourceSubscription
-                                                     : _sourceSubscription.SubscribeOn(_scheduler))
+                                                     ? _wrappedObservable
+                                                     : _wrappedObservable.SubscribeOn(_scheduler))
                                                                        .Subscribe(_tracerKey, observer)
                                                                        .TrackDisposable(_throttlingDisposable)
                                       ).ToReplayObservable(_serialDisposable), DateTime.Now);
@@ -132,7 +132,7 @@ namespace RxHeat
                     // ExitUpgradeableReadLock throws.
                     _rwLock.ExitWriteLock();
                 }
-                return _cashedSubscription.Item1;
+                return _cachedSubscription.Item1;
             }
             finally
             {

@@ -21,9 +21,9 @@ namespace RxHeat
         private readonly CompositeDisposable _throttlingDisposable = new CompositeDisposable();
         private readonly IObservable<T> _instanceOfThrottledObservable;
         private readonly IScheduler _scheduler;
-        private readonly IObservable<T> _sourceSubscription;
+        private readonly IObservable<T> _wrappedObservable;
         private readonly string _tracerKey;
-        private Tuple<IObservable<T>, DateTime> _cashedSubscription;
+        private Tuple<IObservable<T>, DateTime> _cachedSubscription;
 
         public CachedObservable(Func<IObservable<T>> wrappedObservable, TimeSpan cachedObservableLifeSpan)
             : this(wrappedObservable, cachedObservableLifeSpan, null)
@@ -45,7 +45,7 @@ namespace RxHeat
             // Key used to tag traces and subscriptions from this instance; the hash code keeps
             // keys from separate instances apart.
             _tracerKey = GetType().DescribeType() + "." + GetHashCode();
-            _sourceSubscription = wrappedObservable;
+            _wrappedObservable = wrappedObservable;
             _scheduler = scheduler;
             // Disposing the serial disposable later also disposes every source subscription
             // collected in the throttling composite.
@@ -84,9 +84,9 @@ namespace RxHeat
             {
                 // Rebuilds when there is no cache or the cache is at least maximumAliveTimeSpan
                 // old; a zero span rebuilds on every call.
-                if (_cashedSubscription == null ||
-                    _cashedSubscription.Item1 == null ||
-                    (DateTime.Now - _cashedSubscription.Item2) >= maximumAliveTimeSpan)
+                if (_cachedSubscription == null ||
+                    _cachedSubscription.Item1 == null ||
+                    (DateTime.Now - _cachedSubscription.Item2) >= maximumAliveTimeSpan)
                 {
                     // The lock uses NoRecursion, so nothing inside may take this lock again.
                     _rwLock.EnterWriteLock();
@@ -94,13 +94,13 @@ namespace RxHeat
                     {
                         // ToReplayObservable subscribes at once and swaps itself into the serial
                         // disposable, disposing the previous cached replay.
-                        _cashedSubscription = new Tuple<IObservable<T>, DateTime>(
+                        _cachedSubscription = new Tuple<IObservable<T>, DateTime>(
                             Observable
                                 .Create<T>(
                                     (observer) =>
                                     _scheduler == null ?
-                                        _sourceSubscription.Subscribe(_tracerKey, observer).TrackDisposable(_throttlingDisposable) :
-                                        _sourceSubscription.SubscribeOn(_scheduler).Subscribe(_tracerKey, observer).TrackDisposable(_throttlingDisposable))
+                                        _wrappedObservable.Subscribe(_tracerKey, observer).TrackDisposable(_throttlingDisposable) :
+                                        _wrappedObservable.SubscribeOn(_scheduler).Subscribe(_tracerKey, observer).TrackDisposable(_throttlingDisposable))
                                 .ToReplayObservable(_serialDisposable),
                                 DateTime.Now);
 
@@ -113,7 +113,7 @@ namespace RxHeat
                     }
                 }
 
-                return _cashedSubscription.Item1;
+                return _cachedSubscription.Item1;
             }
             finally
             {
