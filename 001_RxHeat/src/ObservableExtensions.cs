@@ -23,9 +23,8 @@ namespace RxHeat
         public static IDisposable TrackDisposable<T>(this IDisposable observableSubscription, T disposableCollection)
             where T : IDisposable, ICollection<IDisposable>
         {
-            var oDisposable = observableSubscription;
-            disposableCollection.Add(oDisposable);
-            return oDisposable;
+            disposableCollection.Add(observableSubscription);
+            return observableSubscription;
         }
 
         /// <summary>

@@ -19,9 +19,8 @@ namespace RxHeat
         public static IDisposable TrackDisposable<T>(this IDisposable observableSubscription, T disposableCollection)
             where T : IDisposable, ICollection<IDisposable>
         {
-            var disposable = observableSubscription;
-            disposableCollection.Add(disposable);
-            return disposable;
+            disposableCollection.Add(observableSubscription);
+            return observableSubscription;
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace RxHeat.Threading
                                                                  // without any value leaves its slot null.
                                                                  var results = new AysncResult<TSource>[sources.Length];
 
-                                                                 System.IDisposable internalDisposable = null;
+                                                                 IDisposable internalDisposable = null;
                                                                  // Assigned before the Catch handler can run, so the
                                                                  // handler traces against the live subscription
                                                                  // rather than null.

@@ -147,14 +147,14 @@ namespace RxHeat.Tracing
             if (subscriptionDisposable == null)
                 return "NA";
 
-            DateTime performanceCost;
+            DateTime startTime;
             // A missing entry (never subscribed, or already reported) gives "~ Seconds" instead of
             // a time.
-            if (!PerformanceTracker.TryRemove(subscriptionDisposable.GetPerformanceKey(observableKey),out performanceCost))
+            if (!PerformanceTracker.TryRemove(subscriptionDisposable.GetPerformanceKey(observableKey),out startTime))
                 return "~ Seconds";
 
             // All the seconds with their fraction, so 65.2 s shows as "65.2".
-            return (DateTime.Now - performanceCost).TotalSeconds.ToString("00.0#####", CultureInfo.InvariantCulture) + " Seconds";
+            return (DateTime.Now - startTime).TotalSeconds.ToString("00.0#####", CultureInfo.InvariantCulture) + " Seconds";
         }
 
         public static void TraceDisposable(this IDisposable subscriptionDisposable,

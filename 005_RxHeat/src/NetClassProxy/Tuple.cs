@@ -12,8 +12,7 @@ namespace RxHeat.NetClassProxy
         /// </summary>
         public static Tuple<T1, T2> New<T1, T2>(T1 first, T2 second)
         {
-            var toReturn = new Tuple<T1, T2>(first, second);
-            return toReturn;
+            return new Tuple<T1, T2>(first, second);
         }
     }
 }

@@ -89,7 +89,6 @@ namespace RxHeat.Tracing
                 {
                     key = "ErrorGeneratingKey";
                     // ReSharper disable once PossiblyMistakenUseOfParamsMethod
-                    // ReSharper disable once PossiblyMistakenUseOfParamsMethod
                     TraceManager.DefaultTracer.Error(ex, new TraceDetails(string.Empty, System.Threading.Thread.CurrentThread.ToTraceString(), key));
                 }
                 string value;
@@ -100,7 +99,6 @@ namespace RxHeat.Tracing
                 catch (Exception ex)
                 {
                     value = "ErrorGeneratingValue";
-                    // ReSharper disable once PossiblyMistakenUseOfParamsMethod
                     // ReSharper disable once PossiblyMistakenUseOfParamsMethod
                     TraceManager.DefaultTracer.Error(ex, new TraceDetails(key, System.Threading.Thread.CurrentThread.ToTraceString(key), value));
                 }
@@ -155,9 +153,7 @@ namespace RxHeat.Tracing
         /// </summary>
         public static void TraceOnCompleted(this IDisposable subscriptionDisposable, string observableKey)
         {
-            string costStr = GetPerformanceCostInSeconds(subscriptionDisposable, observableKey);
-
-            subscriptionDisposable.TraceDisposable(observableKey, "Completed Subscription in " + costStr);
+            subscriptionDisposable.TraceDisposable(observableKey, "Completed Subscription in " + GetPerformanceCostInSeconds(subscriptionDisposable, observableKey));
 
         }
 
@@ -181,8 +177,7 @@ namespace RxHeat.Tracing
             var key = GetPerformanceKey(subscriptionDisposable, observableKey);
             DateTime startTime;
             if (!PerformanceTracker.TryRemove(key, out startTime)) return "~ Seconds";
-            var theCost = DateTime.Now - startTime;
-            return theCost.ToString();
+            return (DateTime.Now - startTime).ToString();
         }
 
         // ReSharper disable once InconsistentNaming
