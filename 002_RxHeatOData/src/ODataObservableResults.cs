@@ -36,8 +36,6 @@ namespace RxHeat.OData
 		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "3", Justification = "SuppressMessage for R# Warning: The parameter 'observer' is never used")]
 		public IDisposable Subscribe(IObserver<TEntry> observer)
 		{
-			IDisposable rv;
-
 			IEnumerable<TEntry> response;
 			try
 			{
@@ -78,8 +76,7 @@ namespace RxHeat.OData
 
 				firstDisposable = getResults.Subscribe(_tracerKey, observer);
 
-				var tracingInformation = (string)((dynamic)_context).GetHashCode().ToString();
-				firstDisposable.TraceDisposable(_tracerKey, "DataServiceContext Context HC:" + tracingInformation);
+				firstDisposable.TraceDisposable(_tracerKey, "DataServiceContext Context HC:" + _context.GetHashCode());
 			}
 			catch (Exception ex)
 			{
@@ -89,8 +86,7 @@ namespace RxHeat.OData
 
 			// Disposing the returned handle disposes State too, clearing CanContinue so Generate
 			// asks for no further pages.
-			rv = new CompositeDisposable(state, firstDisposable ?? Disposable.Empty);
-			return rv;
+			return new CompositeDisposable(state, firstDisposable ?? Disposable.Empty);
 		}
 
 		/// <summary>
