@@ -137,7 +137,7 @@ namespace RxHeat.Wpf
 			}
 			catch (Exception e)
 			{
-				RxHeat.Tracing.TraceManager.GetTracer("RxHeat.Wpf").Error(e, new TraceDetails(string.Empty, System.Threading.Thread.CurrentThread.ToTraceString(null), () => "Error while generating ObservableCollection from " + contextEntity));
+				TraceManager.GetTracer("RxHeat.Wpf").Error(e, new TraceDetails(string.Empty, System.Threading.Thread.CurrentThread.ToTraceString(null), () => "Error while generating ObservableCollection from " + contextEntity));
 				return Observable.Return(false);
 			}
 		}
